@@ -2,6 +2,12 @@ using System.Text.Json.Serialization;
 
 namespace Thirai.Models;
 
+public enum ViewerMode { Simple, Easy, Full }
+
+public enum SubtitleChoice { Video, Off, On }
+
+public enum ExitOption { Button, NoButton, Locked }
+
 /// <summary>
 /// Settings kept on this television between starts.
 /// </summary>

@@ -8,6 +8,8 @@ using Thirai.Models;
 
 namespace Thirai.Services;
 
+public enum ItemSort { Name, Newest, Year }
+
 /// <summary>
 /// Raised for 401 and 403 so callers can tell a refused login apart from other failures.
 /// </summary>

@@ -1,6 +1,10 @@
+using System.IO;
 using System.Text.Json;
+using Thirai.Models;
 
 namespace Thirai.Services;
+
+public enum TimeUpReason { OutsideHours, DailyLimit }
 
 /// <summary>
 /// Watching time: how much Thirai has played today, the daily limit,

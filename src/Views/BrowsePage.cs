@@ -100,7 +100,7 @@ public partial class BrowsePage : UserControl, IPage
             // problem.
             App.Shell.Reset(new MessagePage(ex is JellyfinAuthException
                 ? MessageKind.NeedsSetup
-                : MessageKind.Connecting));
+                : MessageKind.Offline));
         }
         finally
         {

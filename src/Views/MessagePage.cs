@@ -6,6 +6,8 @@ using Thirai.Services;
 
 namespace Thirai.Views;
 
+public enum MessageKind { Offline, NeedsSetup, Updated }
+
 /// <summary>A full-screen notice for when Thirai can't do its job: the box is asleep, or nobody has set it up.</summary>
 public partial class MessagePage : UserControl, IPage
 {

@@ -5,6 +5,8 @@ using Thirai.Services;
 
 namespace Thirai.Views;
 
+public enum PinMode { Create, Verify }
+
 /// <summary>
 /// The admin PIN as an on-screen number pad. "Create" asks twice before saving so a mistake can't
 /// lock the admin out; "Verify" checks the entry against the saved PIN.

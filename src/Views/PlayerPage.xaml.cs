@@ -33,7 +33,7 @@ public partial class PlayerPage : UserControl, IPage
     private readonly DispatcherTimer _reportTimer =
         new() { Interval = TimeSpan.FromSeconds(10) };
     private readonly DispatcherTimer _hideTimer =
-        new() { Interval = TimeSpan.FromSeconds(App.Settings.Mode == AppMode.Kids ? 3 : 2) };
+        new() { Interval = TimeSpan.FromSeconds(App.Settings.Mode == ViewerMode.Simple ? 3 : 2) };
     private readonly DispatcherTimer _volumeTimer =
         new() { Interval = TimeSpan.FromSeconds(1.5) };
     private readonly DispatcherTimer _nextTimer =
