@@ -338,6 +338,35 @@ public partial class AdminPage : UserControl, IPage
         ModeStatus.Text = $"Recommended options for {mode} mode are filled in below. Change anything you like, then press Save.";
     }
 
+    /// <summary>Fills the Screen time section from the settings, as SaveScreenTime reads it back.</summary>
+    private void LoadScreenTime()
+    {
+        ScreenTimeCheck.IsChecked = S.ScreenTimeEnabled;
+        LimitChoices.ItemsSource = Limits.Select(l => new RadioButton
+        {
+            Content = l.Name, Tag = l.Minutes, GroupName = "Limit", Style = (Style)FindResource("Chip"),
+            IsChecked = l.Minutes == S.DailyLimitMinutes,
+        }).ToList();
+        // An amount that is no preset keeps its own choice, in hours.
+        if (Limits.All(l => l.Minutes != S.DailyLimitMinutes))
+        {
+            OtherLimitChip.IsChecked = true;
+            OtherHoursBox.Text = (S.DailyLimitMinutes / 60.0).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+        }
+        HoursCheck.IsChecked = !string.IsNullOrEmpty(S.AllowedFrom) || !string.IsNullOrEmpty(S.AllowedUntil);
+        FromBox.Text = S.AllowedFrom ?? "";
+        UntilBox.Text = S.AllowedUntil ?? "";
+        FinishCheck.IsChecked = S.FinishCurrentVideo;
+
+        RoutedEventHandler panels = (_, _) => UpdateScreenTimePanels();
+        ScreenTimeCheck.Checked += panels;
+        ScreenTimeCheck.Unchecked += panels;
+        HoursCheck.Checked += panels;
+        HoursCheck.Unchecked += panels;
+        UpdateScreenTimePanels();
+        ShowUsage();
+    }
+
     private void UpdateScreenTimePanels()
     {
         ScreenTimeOptions.IsEnabled = ScreenTimeCheck.IsChecked == true;
