@@ -45,7 +45,7 @@ public static class ServerDiscovery
             // Four zero bytes switch off that reporting for this socket.
             udp.Client.IOControl(SioUdpConnReset, new byte[] { 0, 0, 0, 0 }, null);
         }
-        catch (SocketException)
+        catch (Exception ex) when (ex is SocketException or PlatformNotSupportedException)
         {
             // Not supported here; listening still works.
         }
@@ -105,6 +105,13 @@ public static class ServerDiscovery
     /// <summary>A directed broadcast for each network the PC is connected to.</summary>
     private static IEnumerable<IPAddress> BroadcastAddresses()
     {
+        // THIRAI_DISCOVERY_ADDRESS, when set, is the one address probed.
+        if (System.Environment.GetEnvironmentVariable("THIRAI_DISCOVERY_ADDRESS") is { Length: > 0 } configured)
+        {
+            yield return IPAddress.Parse(configured);
+            yield break;
+        }
+
         // The limited broadcast goes first; the directed ones reach each subnet through its own
         // interface.
         yield return IPAddress.Broadcast;
