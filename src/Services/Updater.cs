@@ -21,7 +21,7 @@ public static class Updater
 
     private static string? _installerUrl;
 
-    /// <summary>The feed: the newest version and its installer's address.</summary>
+    /// <summary>The feed: the newest version and its installer's address (relative to the feed's own, or whole).</summary>
     private sealed record Feed(string? Version, string? Url);
 
     public static string Current => About.Version;
@@ -61,13 +61,14 @@ public static class Updater
         SetStatus("Looking for a new version…");
         try
         {
-            var feed = await Http.GetFromJsonAsync<Feed>(FeedUrl, Json);
+            var feedUrl = FeedUrl;
+            var feed = await Http.GetFromJsonAsync<Feed>(feedUrl, Json);
             if (feed?.Version is not { } version || feed.Url is null)
                 throw new InvalidDataException("The update feed names no version or installer.");
 
             var offered = IsRepair || Version.Parse(version) > Version.Parse(Current);
             Available = offered ? version : null;
-            _installerUrl = offered ? feed.Url : null;
+            _installerUrl = offered ? new Uri(new Uri(feedUrl), feed.Url).AbsoluteUri : null;
             Log.Info($"Update: the feed offers version {version}");
             SetStatus(!offered ? $"Thirai is up to date (version {Current})."
                 : IsRepair ? $"Version {version} can repair Thirai."
