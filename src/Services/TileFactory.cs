@@ -62,13 +62,9 @@ public static class TileFactory
     private static string? Year(BaseItemDto item) =>
         item.ProductionYear?.ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>"1 h 35 min" or "42 min"; nothing for series and folders.</summary>
-    private static string? Length(BaseItemDto item)
-    {
-        if (item.IsFolder || item.RunTimeTicks is not > 0) return null;
-        var t = TimeSpan.FromTicks(item.RunTimeTicks.Value);
-        return t.TotalHours >= 1 ? $"{(int)t.TotalHours} h {t.Minutes} min" : $"{Math.Max(1, t.Minutes)} min";
-    }
+    /// <summary>The length as the details page writes it; nothing for series and folders.</summary>
+    private static string? Length(BaseItemDto item) =>
+        !item.IsFolder && item.RunTimeTicks is > 0 ? Views.DetailsPage.Length(TimeSpan.FromTicks(item.RunTimeTicks.Value)) : null;
 
     /// <summary>"S1 E2", with what is known of the two numbers.</summary>
     private static string? EpisodeNumber(BaseItemDto item) =>

@@ -147,7 +147,7 @@ public partial class DetailsPage : UserControl, IPage
         }
     }
 
-    private static string Length(System.TimeSpan t)
+    internal static string Length(System.TimeSpan t)
         => t.TotalHours >= 1 ? $"{(int)t.TotalHours} h {t.Minutes} min" : $"{System.Math.Max(1, t.Minutes)} min";
 
     private static string Clock(System.TimeSpan t)

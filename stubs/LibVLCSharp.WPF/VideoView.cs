@@ -55,11 +55,7 @@ public class VideoView : ContentControl, IDisposable
         }
     }
 
-    public void Dispose()
-    {
-        MediaPlayer = null;
-        GC.SuppressFinalize(this);
-    }
+    public void Dispose() => MediaPlayer = null;
 
     /// <summary>VLC's thread: asks for 32-bit BGR frames of the video's own size.</summary>
     private unsafe uint Format(ref IntPtr opaque, IntPtr chroma, ref uint width, ref uint height, ref uint pitches, ref uint lines)
