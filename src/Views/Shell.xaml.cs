@@ -46,7 +46,14 @@ public partial class Shell : Window
     {
         if (_behind.TryPop(out var previous))
             Show(previous);
-        else if (App.Settings.EffectiveExit != ExitOption.Locked)
+        else
+            OfferExit();
+    }
+
+    /// <summary>The exit page, unless the exit is locked or the page is already on screen.</summary>
+    private void OfferExit()
+    {
+        if (App.Settings.EffectiveExit != ExitOption.Locked && Current is not ExitPage)
             Navigate(new ExitPage());
     }
 
@@ -119,7 +126,6 @@ public partial class Shell : Window
     {
         if (App.AllowExit) return;
         e.Cancel = true;
-        if (App.Settings.EffectiveExit != ExitOption.Locked && Current is not ExitPage)
-            Navigate(new ExitPage());
+        OfferExit();
     }
 }

@@ -103,7 +103,7 @@ public static partial class StandIn
         app.MapGet("/Items", (string userId, string? parentId, bool? recursive, bool? isFavorite, string? searchTerm,
             string? includeItemTypes, string? sortBy, string? sortOrder, int? limit) =>
         {
-            var items = parentId is null ? s.Items : recursive == true ? s.Descendants(parentId) : s.Items.Where(i => Str(i, "ParentId") == parentId);
+            var items = parentId is null ? s.Items : recursive == true ? s.Descendants(parentId) : s.Children(parentId);
             if (isFavorite is { } favourite) items = items.Where(i => s.Get(userId, i).Favourite == favourite);
             if (!string.IsNullOrEmpty(searchTerm)) items = items.Where(i => Str(i, "Name")!.Contains(searchTerm, StringComparison.OrdinalIgnoreCase));
             if (includeItemTypes?.Split(',') is { } types) items = items.Where(i => types.Contains(Str(i, "Type")));
@@ -229,8 +229,10 @@ public static partial class StandIn
         public JsonObject? User(string id) => Users.FirstOrDefault(u => Str(u, "Id") == id);
         public JsonObject? Item(string id) => Items.FirstOrDefault(i => Str(i, "Id") == id);
 
+        public IEnumerable<JsonObject> Children(string parentId) => Items.Where(i => Str(i, "ParentId") == parentId);
+
         public IEnumerable<JsonObject> Descendants(string parentId) =>
-            Items.Where(i => Str(i, "ParentId") == parentId).SelectMany(i => Descendants(Str(i, "Id")!).Prepend(i));
+            Children(parentId).SelectMany(i => Descendants(Str(i, "Id")!).Prepend(i));
 
         /// <summary>A library the user's policy lets them see: all of them, or the ones it names.</summary>
         public bool MaySee(string userId, JsonObject library) =>

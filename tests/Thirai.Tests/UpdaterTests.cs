@@ -26,7 +26,6 @@ public class UpdaterTests : IAsyncLifetime
         await _site.StartAsync();
         _url = _site.Urls.First();
         TestSetup.FreshSettings();
-        App.VideoEngineBroken = false;
     }
 
     public async Task DisposeAsync()
