@@ -855,8 +855,9 @@ public partial class AdminPage : UserControl, IPage
             await admin.SetLibraryAccessAsync(S.UserId, chosen.Select(l => l.Id).ToList());
             Log.Info($"Library access for '{S.UserName}' set to: " + string.Join(", ", chosen.Select(l => l.Name)));
 
-            // Newly allowed libraries should show up here, not stay hidden.
-            foreach (var id in chosen.Select(l => l.Id))
+            // Newly allowed libraries should show up here, not stay hidden; ones already allowed
+            // keep their hidden choice.
+            foreach (var id in chosen.Where(l => !before.Contains(l.Id)).Select(l => l.Id))
                 S.HiddenLibraryIds.Remove(id);
 
             EndAccessSession();
@@ -1030,8 +1031,9 @@ public partial class AdminPage : UserControl, IPage
     {
         if (!ScreenTimeIsValid()) return;
 
-        // Normalise the address; keep any change the visitor typed but didn't check.
-        var newUrl = string.IsNullOrWhiteSpace(ServerBox.Text) ? null : ServerClient(S.DeviceId)?.BaseUrl;
+        // Normalise the address; keep any change the visitor typed but didn't check. A malformed
+        // one leaves the saved address as it was.
+        var newUrl = string.IsNullOrWhiteSpace(ServerBox.Text) ? null : ServerClient(S.DeviceId)?.BaseUrl ?? S.ServerUrl;
 
         // The stored key belongs to the server address it was issued for; saving a new address
         // with the old key would point the key at the wrong server.
@@ -1046,10 +1048,10 @@ public partial class AdminPage : UserControl, IPage
         // keeps its address unless it is relinked.
         if (!S.IsLinked)
         {
-            S.ServerUrl = newUrl;
             if (MessageBox.Show(App.Shell, "No profile is linked yet, so nothing can be watched. Save anyway?",
                     "Thirai", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
+            S.ServerUrl = newUrl;
         }
 
         // Only enforced once the list has loaded and has entries; if it failed to load, the saved

@@ -46,8 +46,8 @@ public partial class BrowsePage : UserControl, IPage
         {
             return;
         }
-        // Set before the await, so a sort click during the first load only changes _sort and does
-        // not start a second load.
+        // Set before the await, so a sort click during the first load starts a load with the new
+        // sort; the older load then drops its result.
         _loaded = true;
 
         // Sorting is an extra, not a setting.
@@ -78,7 +78,8 @@ public partial class BrowsePage : UserControl, IPage
         var jf = App.Jellyfin;
         try
         {
-            var items = jf.GetChildrenAsync(s.UserId, _parent.Id, _sort);
+            var sort = _sort;
+            var items = jf.GetChildrenAsync(s.UserId, _parent.Id, sort);
             // Continue Watching is fetched only for Home, and only when the setting allows it;
             // otherwise an empty list stands in so both can be awaited together.
             var resume = _isStart && s.ShowContinueWatching
@@ -87,6 +88,11 @@ public partial class BrowsePage : UserControl, IPage
             // Both requests run at once; either failing sends the whole page to the message
             // screen.
             await System.Threading.Tasks.Task.WhenAll(items, resume);
+            // A sort chosen meanwhile has its own load, whose result must not be overwritten.
+            if (sort != _sort)
+            {
+                return;
+            }
 
             List.ItemsSource = items.Result.Select(i => TileFactory.Item(i, jf)).ToList();
             ResumeList.ItemsSource = resume.Result.Select(i => TileFactory.Resume(i, jf)).ToList();
