@@ -29,7 +29,7 @@ public partial class PlayerPage : UserControl, IPage
     private readonly string _playSessionId = Guid.NewGuid().ToString("N");
     private readonly long _startTicks;
     private readonly DispatcherTimer _uiTimer =
-        new() { Interval = TimeSpan.FromMilliseconds(500) };
+        new() { Interval = Tick };
     private readonly DispatcherTimer _reportTimer =
         new() { Interval = TimeSpan.FromSeconds(10) };
     private readonly DispatcherTimer _hideTimer =
@@ -364,8 +364,7 @@ public partial class PlayerPage : UserControl, IPage
         ApplySubtitleChoice();
 
         if (!ScreenTime.Enabled) return;
-        // Each _uiTimer tick adds half a second. Tick must match that timer's 500 ms interval, or
-        // watched time drifts.
+        // Each _uiTimer tick adds Tick, the timer's own interval.
         ScreenTime.AddWatched(Tick);
 
         // Warn once when there's not much left, rather than counting down on screen.
@@ -596,8 +595,7 @@ public partial class PlayerPage : UserControl, IPage
         Overlay.Cursor = null;
 
         NextTitle.Text = _next.Name;
-        var imageUrl = App.Jellyfin.PrimaryImage(_next, 800);
-        NextImage.ImageSource = UrlToImageConverter.Load(imageUrl);
+        NextImage.ImageSource = UrlToImageConverter.Load(App.Jellyfin.PrimaryImage(_next, 800));
         _countdown = NextEpisodeCountdown;
         NextCountdown.Text = $"Starting in {_countdown}…";
         NextCard.Visibility = Visibility.Visible;
