@@ -245,7 +245,7 @@ public partial class AdminPage : UserControl, IPage
                 Swatch(a.Name, [a.Colour]), a.Name, "Accent", () => { _accents[SelectedMode] = a.Name; PreviewTheme(); }))
             .ToList();
         ZoomChoices.ItemsSource = Features.ZoomNames.Select((name, step) => Chip(
-                name, (object)step, "Zoom", () => _zooms[SelectedMode] = Features.ZoomSteps(SelectedMode)[step]))
+                name, step, "Zoom", () => _zooms[SelectedMode] = Features.ZoomSteps(SelectedMode)[step]))
             .ToList();
     }
 
