@@ -36,19 +36,14 @@ public sealed class AppSettings
 
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public SubtitleChoice Subtitles { get; set; }
-    /// <summary>
-    /// Has no initialiser and is not nullable-annotated, so it starts null until something sets it.
-    /// </summary>
+    /// <summary>The language looked for among a video's subtitle tracks; null for none.</summary>
     public string SubtitleLanguage { get; set; }
     /// <summary>Simple mode: one subtitle button instead of one per language.</summary>
     public bool SimpleSubtitleButton { get; set; }
 
     /// <summary>Screen hours for the person sitting in the chair right now.</summary>
     public bool ScreenTimeEnabled { get; set; }
-    /// <summary>
-    /// Zero here is the value a fresh settings file starts with; the shown code gives it no other
-    /// meaning.
-    /// </summary>
+    /// <summary>Zero, as a fresh settings file has it, means no daily limit.</summary>
     public int DailyLimitMinutes { get; set; }
     /// <summary>Empty means no window at that end of the day; otherwise "HH:mm".</summary>
     public string AllowedFrom { get; set; }
